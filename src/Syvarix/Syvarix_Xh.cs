@@ -1,0 +1,315 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BepInEx;
+using UnityEngine;
+
+namespace Syvarix
+{
+    public class Syvarix_Xh
+    {
+
+        public class FileHasher
+        {
+            internal static ConcurrentDictionary<string, string> HashFolder(string folderPath)
+            {
+                string arg = Path.GetDirectoryName(folderPath) ?? string.Empty;
+                // The last path segment is a comma-separated list of search patterns, and the
+                // directory part is the root searched recursively. For example, "C:\x\y.txt,*.dll"
+                // searches C:\x for y.txt and for *.dll.
+                string[] array = Path.GetFileName(folderPath).Split(','); // s = *.dll,y.txt
+                List<string> list = new List<string>();
+                string[] array2 = array;
+                for (int i = 0; i < array2.Length; i++)
+                {
+                    string text = array2[i];
+                    list.AddRange(Directory.GetFiles(arg, text.Trim(), SearchOption.AllDirectories));
+                }
+
+                var fileHashes = new ConcurrentDictionary<string, string>();
+                int counter = 0;
+                // Half the logical cores, but at least one. For example, 8 cores gives 4 threads,
+                // and 1 core gives 1.
+                int maxThreads = Math.Max(1, Environment.ProcessorCount / 2);
+                SemaphoreSlim semaphore = new SemaphoreSlim(maxThreads);
+                List<Task> tasks = new List<Task>();
+                foreach (string item in list)
+                {
+                    // Wait blocks before each task starts, so no more than maxThreads hashes run
+                    // at once. The matching Release sits in the finally block of the hash method,
+                    // so a file that throws still frees its slot. The error then comes out of
+                    // WaitAll as an AggregateException.
+                    semaphore.Wait();
+                    // Since C# 5, foreach gives each iteration its own item, so every lambda
+                    // hashes its own file.
+                    tasks.Add(Task.Run(() => HashFileRelative(item, fileHashes, semaphore, Syvarix.ReservedLabel ?? string.Empty)));
+                    Interlocked.Increment(ref counter);
+                }
+
+                Task.WaitAll(tasks.ToArray());
+                ZLog.Log("[Syvarix] Scanned client plugins:");
+                ZLog.Log(string.Format("[Syvarix] Total time scanning client files {0}", counter));
+                ZLog.Log("[Syvarix] Client scan finished.");
+                ZLog.Log("");
+                return fileHashes;
+            }
+
+            internal static ConcurrentDictionary<string, string> HashFolderVerbose(string folderPath)
+            {
+                string arg = Path.GetDirectoryName(folderPath) ?? string.Empty;
+                string[] array = Path.GetFileName(folderPath).Split(',');
+                List<string> list = new List<string>();
+                string[] array2 = array;
+                for (int i = 0; i < array2.Length; i++)
+                {
+                    string text = array2[i];
+                    ZLog.Log("[Syvarix] Scanning dir path: " + arg + " for filt file + " + text.Trim());
+                    list.AddRange(Directory.GetFiles(arg, text.Trim(), SearchOption.AllDirectories));
+                }
+                var fileHashes = new ConcurrentDictionary<string, string>();
+                DateTime now = DateTime.Now;
+                int counter = 0;
+                int maxThreads = Math.Max(1, Environment.ProcessorCount / 2);
+                SemaphoreSlim semaphore = new SemaphoreSlim(maxThreads);
+                List<Task> tasks = new List<Task>();
+                foreach (string item in list)
+                {
+                    semaphore.Wait();
+                    tasks.Add(Task.Run(() => HashFileRelative(item, fileHashes, semaphore, Syvarix.ReservedLabel ?? string.Empty)));
+                    Interlocked.Increment(ref counter);
+                }
+                Task.WaitAll(tasks.ToArray());
+                // Elapsed wall-clock time for the whole scan, including the wait for every task.
+                TimeSpan timeSpan = DateTime.Now - now;
+                Debug.Log("[Syvarix] Scanned Server Plugins:");
+                Debug.Log($"[Syvarix] Total time scanning server files {counter} : {timeSpan}");
+                Debug.Log("[Syvarix] Server scan finished.");
+                Debug.Log("");
+                return fileHashes;
+            }
+
+            internal static ConcurrentDictionary<string, string> HashConfigFiles()
+            {
+                string[] files = Directory.GetFiles(Path.Combine(Paths.ConfigPath, "Syvarix"), "*", SearchOption.AllDirectories);
+                List<string> list = new List<string>(files.Length);
+                string[] array = files;
+                foreach (string item in array)
+                {
+                    list.Add(item);
+                }
+                var fileHashes = new ConcurrentDictionary<string, string>();
+                int maxThreads = Math.Max(1, Environment.ProcessorCount / 2);
+                SemaphoreSlim semaphore = new SemaphoreSlim(maxThreads);
+                List<Task> tasks = new List<Task>();
+                foreach (string item2 in list)
+                {
+                    semaphore.Wait();
+                    tasks.Add(Task.Run(() => HashFileByName(item2, fileHashes, semaphore)));
+                }
+
+                Task.WaitAll(tasks.ToArray());
+                return fileHashes;
+            }
+
+            private static string TrimToBreakpoint(string fullPath, string breakpoint)
+            {
+                int num = fullPath.IndexOf(breakpoint);
+                string arg = fullPath.Substring(num + breakpoint.Length);
+                return arg;
+            }
+            internal static void HashFileRelative(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore, string yy) // Server
+            {
+                try
+                {
+                    string text = ComputeFileHash(filePath);
+                    // The key is whatever follows the first occurrence of yy. For example, with yy
+                    // "plugins", "C:\g\plugins\a\b.dll" becomes "\a\b.dll". An empty yy matches at
+                    // index 0, so the full path is kept.
+                    string arg = TrimToBreakpoint(filePath, yy);
+                    // TryAdd keeps the first entry on a duplicate key, so a later file with the
+                    // same relative key is dropped.
+                    fileHashes.TryAdd(arg, text);
+                }
+                finally
+                {
+                    semaphore.Release();
+                }
+            }
+            internal static void HashFileByName(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore) // Checks only the name itself
+            {
+                try
+                {
+                    string text = ComputeFileHash(filePath);
+                    string fileName = Path.GetFileName(filePath);
+                    // Files keyed only by name collide across subfolders. Only one of them
+                    // survives, and which one depends on task timing.
+                    fileHashes.TryAdd(fileName, text);
+                }
+                finally
+                {
+                    semaphore.Release();
+                }
+            }
+            internal static string ComputeFileHash(string filePath)
+            {
+                // The file is read in 512-byte chunks and fed to the accumulator. The final hash
+                // bytes are then written into a buffer sized by GetHashLength.
+                StreamingHashAccumulator mD5Stream = new StreamingHashAccumulator(512);
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan))
+                {
+                    byte[] array = new byte[512];
+                    int num;
+                    while ((num = fileStream.Read(array, 0, array.Length)) > 0)
+                    {
+                        mD5Stream.Write(array, 0, num);
+                    }
+                    byte[] array2 = new byte[mD5Stream.GetHashLength()];
+                    mD5Stream.GetFinalHash(array2, 0);
+                    StringBuilder stringBuilder = new StringBuilder();
+                    byte[] array3 = array2;
+                    foreach (byte b in array3)
+                    {
+                        // Each byte becomes two lowercase hex digits, so a 16-byte hash gives a
+                        // 32-character string. Comparisons elsewhere are plain string equality, so
+                        // both sides must use this same format.
+                        stringBuilder.Append(b.ToString("x2"));
+                    }
+                    return stringBuilder.ToString();
+                }
+            }
+        }
+
+        public class HashVerifier
+        {
+            internal static bool CompareHashes(ConcurrentDictionary<string, string> clientHashes, ConcurrentDictionary<string, string> serverHashes, ConcurrentDictionary<string, string> greylistHashes)
+            {
+                var list1 = ExcludeGreylisted(clientHashes, greylistHashes); // this is the collection of client hases. NOT GREYLISTED.
+                var list2 = ExcludeGreylisted(serverHashes, greylistHashes); // this is the collection of server hases. NOT GREYLISTED.
+
+
+                // Equal counts go on to the per-key check. Unequal counts are always reported as a
+                // failure here.
+                if (list1.Count != list2.Count) // shortcut, if collections are exactly the same length you can skip, if they're not, THEN GO TO ERROR MODE
+                {
+
+                    // Except on KeyValuePair compares both key and hash. A file present on both
+                    // sides with different hashes therefore shows up in both lists, as missing and
+                    // as extra.
+                    List<KeyValuePair<string, string>> serverOnly = list2.Except(list1).ToList(); // serverOnly, theres two lists, comparing 2 to 1
+                    List<KeyValuePair<string, string>> clientOnly = list1.Except(list2).ToList(); // clientOnly, these two lists, comparing 1 to 2
+
+                    int num = 0;
+
+                    if (serverOnly.Any()) //if there are missing files from the servers
+                    {
+                        num = 1;
+                        ZLog.Log("[The following plugins are missing on your client (Server version not found on client):");
+
+                        foreach (var kv in serverOnly)
+                            ZLog.Log($"[Syvarix] ({num++}) Missing Plugin that the server has: {kv.Key}");
+                    }
+
+                    if (clientOnly.Any())
+                    {
+                        num = 1;
+                        ZLog.Log("[The following forbidden plugins are found (Client has a file not on server):");
+
+                        foreach (var kv in clientOnly)
+                            ZLog.Log($"[Syvarix] ({num++}): Extra plugins not on server: {kv.Key}");
+                    }
+
+                    //no need to check for hash mismatch error since we already know lengths are mismatched
+
+                    return false;
+                }
+                else
+                {
+                    bool result = true;
+                    // These are the same filtered sets as list1 and list2.
+                    var greylistedC = ExcludeGreylisted(clientHashes, greylistHashes);
+                    var greylistedS = ExcludeGreylisted(serverHashes, greylistHashes);
+
+                    foreach (var kv in greylistedC)
+                    {
+                        string valueInB;
+                        // Only client keys are walked. Because the counts are equal, any
+                        // server-only key forces at least one client key to miss here, so the
+                        // result is still false. A missing key logs an empty server hash.
+                        if (!greylistedS.TryGetValue(kv.Key, out valueInB) || valueInB != kv.Value)
+                        {
+                            ZLog.Log("[Syvarix] Autism detected? or fucker trying to fuck fuck Clienkt mismatch for token: [" + kv.Key + "]" +
+                                "\n MD5 hash: [" + kv.Value + "]" + "\n compared with SERVER: " + "MD5 hash: [" + valueInB + "]");
+                            
+                            result = false;
+                        }
+                    }
+
+                    return result;
+                }
+            }
+            internal static ConcurrentDictionary<string, string> ExcludeGreylisted(ConcurrentDictionary<string, string> Hashes, ConcurrentDictionary<string, string> greylist)
+            {
+                var newDictionary = new ConcurrentDictionary<string, string>();
+
+                foreach (KeyValuePair<string, string> item in Hashes)
+                {
+                    // Greylisting matches on the hash value, not the key. Any file whose contents
+                    // match a greylisted hash is excluded, whatever its name or path.
+                    if (!IsGreylisted(item.Value, greylist))
+                    {
+                        newDictionary.TryAdd(item.Key, item.Value);
+                    }
+                }
+
+                return newDictionary;
+            }
+            internal static bool IsGreylisted(string value, ConcurrentDictionary<string, string> greylist)
+            {
+                // Linear scan of the greylist for every entry, so filtering costs entries times
+                // greylist size.
+                foreach (KeyValuePair<string, string> item in greylist)
+                {
+                    if (item.Value == value)
+                    {
+                        return true;
+                    }
+                }
+
+                return false;
+            }
+            internal static (ConcurrentDictionary<string, string> clientHashes, ConcurrentDictionary<string, string> serverHashes) LoadHashes() // returns a tuple of dictionaries
+            {
+                // The root is joined straight onto "y.txt", so the folder must end with a path
+                // separator. Otherwise the first pattern becomes part of the folder name.
+                Syvarix.HashCache = FileHasher.HashFolder(string.Format("{0}y.txt,*.dll", PathRegistry.Folders["PluginRoot"])); //set clients hashes to what you have installed
+                FileHasher.HashConfigFiles();
+
+                return (Syvarix.HashCache, Syvarix.ReceivedHashes);
+            }
+
+            internal static void SyncFromServer(string server)
+            {
+                // Both hashes run as fire-and-forget tasks. The static fields are replaced only
+                // when each one finishes, so readers may still see the old values until then.
+                Task.Run(() => Syvarix.HashCache = FileHasher.HashFolder(server));
+                Task.Run(() => Syvarix.ReceivedHashes = FileHasher.HashConfigFiles());
+            }
+
+            internal static Task<bool> VerifyPackageAsync(ZPackage pkg)
+            {
+                // The package holds a byte array that is deserialized into a key-to-hash
+                // dictionary.
+                ConcurrentDictionary<string, string> serverMD5s = Syvarix_CUtils.DeserializeHashes(pkg.ReadByteArray());
+                ZLog.Log($"[Syvarix] [RPC_CallCheck] " + $"=> Call_Check Received"); //RPC for calls running
+                // The received dictionary fills the first parameter and HashCache the second, with
+                // ReceivedHashes used as the greylist. A false result is the kick signal.
+                return Task.FromResult(CompareHashes(serverMD5s, Syvarix.HashCache, Syvarix.ReceivedHashes)); //CompareHashes is the bool used to kick
+            }
+        }
+    }
+}

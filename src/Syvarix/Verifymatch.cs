@@ -1,0 +1,91 @@
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Timers;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using JetBrains.Annotations;
+using UnityEngine;
+
+namespace Syvarix
+{
+    /// <summary>
+    /// The GUID, name and version constants below are what BepInEx reads to identify and load this
+    /// plugin.
+    /// </summary>
+    [BepInPlugin(Verifymatch.PluginGUID, Verifymatch.PluginName, Verifymatch.PluginVersion)]
+    public class Verifymatch : BaseUnityPlugin
+    {
+        internal const string PluginGUID = "ZenreVan.Syvarix";
+        internal const string PluginName = "Syvarix";
+        internal const string PluginVersion = "0.0.7";
+
+        /// <summary>
+        /// Patches are registered under the plugin GUID, so they can be told apart from other mods'
+        /// patches.
+        /// </summary>
+        internal readonly Harmony HarmonyInstance = new Harmony(Verifymatch.PluginGUID);
+
+        internal static bool LoggingEnabled;
+        internal static float LogInterval;
+
+        internal static ZPackage SyncPackage = new ZPackage();
+        internal static bool IsClientSyncActive = false;
+        internal static float ResendInterval;
+
+        [CanBeNull]
+        internal static string ConfigText;
+        [CanBeNull]
+        internal static string SecondaryText;
+
+        internal static int InitializationState;
+        internal static float ElapsedSinceSync;
+
+        [CanBeNull]
+        internal static string StartupMessage;
+
+        [CanBeNull]
+        internal static string BaseName;
+
+        public void Awake()
+        {
+            Verifymatch.InitializationState = 1;
+            Verifymatch.ElapsedSinceSync = 0f;
+            StartupMessage = "Piece";
+            BaseName = "PlayerBase";
+
+            base.Logger.LogInfo("Verifymatch Awake");
+            HarmonyInstance.PatchAll();
+        }
+
+        public void Update()
+        {
+            // Resending only happens on a client that is still syncing and has a routed RPC
+            // instance; a server never resends.
+            if (IsClientSyncActive && !ZNet.instance.IsServer() && ZRoutedRpc.instance != null)
+            {
+                if (Verifymatch_startUp.IsGameInstanceReady())
+                {
+                    // Readiness clears the flag, but this frame still counts time and may resend
+                    // once more.
+                    IsClientSyncActive = false;
+                }
+                // With ResendInterval at 5 and frames of 0.02 seconds, a resend goes out after 250
+                // frames and the counter restarts.
+                ElapsedSinceSync += UnityEngine.Time.deltaTime;
+                if (ElapsedSinceSync >= Verifymatch.ResendInterval)
+                {
+                    Verifymatch_startUp.ResendVerification();
+                    ElapsedSinceSync = 0f;
+                }
+            }
+            // F3 forces an immediate resend under the same client conditions, without resetting
+            // the interval counter.
+            if (IsClientSyncActive && Input.GetKeyDown(KeyCode.F3) && !ZNet.instance.IsServer() && ZRoutedRpc.instance != null)
+            {
+                Verifymatch_startUp.ResendVerification();
+            }
+        }
+    }
+}

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+
+namespace Syvarix{
+	public partial class Verifymatch_Xh{
+        public class FileHashCollector{
+        	internal static ConcurrentDictionary<string,string> CollectHashesFromPattern(string folderPath){
+        		var DirPath = Path.GetDirectoryName(folderPath) ?? string.Empty;
+        		var FoldName = Path.GetFileName(folderPath).Split(',');
+        		List<string> filePaths = new List<string>();
+        		
+        		foreach (var folder in FoldName){
+        			filePaths.AddRange(Directory.GetFiles(DirPath, folder.Trim(), SearchOption.AllDirectories));
+        		}
+                var fileHashes = new ConcurrentDictionary<string,string>();
+                var startTime = DateTime.Now;
+                int processedFiles = 0;
+                // Uses half the cores, with a minimum of 1. Eight cores give 4 concurrent hashes,
+                // and one core gives 1.
+                int maxConcurrency = Math.Max(1, Environment.ProcessorCount / 2);
+                var semaphore = new SemaphoreSlim(maxConcurrency);
+                var tasks = new List<Task>();
+                foreach (var filePath in filePaths){
+                    // Each task takes a slot before it starts, and HashRelativeFile releases the
+                    // slot in finally, so a failed hash still frees it. Such failures surface from
+                    // WaitAll as an AggregateException.
+                    semaphore.Wait();
+                    tasks.Add(Task.Run(() => 
+                    HashRelativeFile(filePath, fileHashes, semaphore, Verifymatch.ConfigText ?? string.Empty)));
+                    // Counts files scheduled, not files hashed successfully.
+                    Interlocked.Increment(ref processedFiles);
+                }
+                Task.WaitAll(tasks.ToArray());
+                var endTime = DateTime.Now;
+                ZLog.Log("Server Side Files: Playground");
+                ZLog.Log($"Processed {processedFiles} files in {String.Empty}"); 
+                ZLog.Log("Files Have Root Local Paths in a dictionary and of a Concurrent type! (You Should See this.)");
+                ZLog.Log("");
+                return fileHashes;
+        	}
+
+            /// <summary>
+            /// Same collection as CollectHashesFromPattern, but it also logs each searched pattern
+            /// and the elapsed time through Unity's log.
+            /// </summary>
+            internal static ConcurrentDictionary<string,string> CollectHashesLogged(string folderPath){
+                var DirPath = Path.GetDirectoryName(folderPath) ?? string.Empty;
+                var FoldName = Path.GetFileName(folderPath).Split(',');
+                List<string> filePaths = new List<string>();
+                foreach (var folder in FoldName){
+                    ZLog.Log(StringDecoder.Lookup.Hx372tSCixx(-296916310 >> 5 ^ -9278387) + DirPath + "/" + folder.Trim());
+                    filePaths.AddRange(Directory.GetFiles(DirPath, folder.Trim(), SearchOption.AllDirectories));
+                }
+                var fileHashes = new ConcurrentDictionary<string,string>();
+                var startTime = DateTime.Now;
+                int processedFiles = 0;
+                int maxConcurrency = Math.Max(1, Environment.ProcessorCount / 2);
+                var semaphore = new SemaphoreSlim(maxConcurrency);
+                var tasks = new List<Task>();
+                foreach (var filePath in filePaths){
+                    semaphore.Wait();
+                    tasks.Add(Task.Run(() => 
+                    HashRelativeFile(filePath, fileHashes, semaphore, Verifymatch.ConfigText ?? string.Empty)));
+                    Interlocked.Increment(ref processedFiles);
+                }
+                Task.WaitAll(tasks.ToArray());
+                var endTime = DateTime.Now;
+                var duration = endTime - startTime;
+                UnityEngine.Debug.Log("Client Side Files: Playground");
+                UnityEngine.Debug.Log($"Processed {processedFiles} files in {duration.ToString()}"); 
+                UnityEngine.Debug.Log("Files Have Root Local Paths in a dictionary and of a Concurrent type! (You Should See this.)");
+                UnityEngine.Debug.Log("");
+                return fileHashes;
+            }
+
+            //Config Files
+        	internal static ConcurrentDictionary<string, string> CollectHashesFromConfig(){
+        		// Greylist entries are keyed by file name only. Same-named .cfg files in different
+        		// subfolders collide, and which hash is kept depends on task timing.
+        		var configFiles= Directory.GetFiles(Path.Combine(Paths.ConfigPath, "hk0DaO5ClkfNfMtyyF7"), "*.cfg", SearchOption.AllDirectories);
+
+        		var specificFiles = new List<string>(configFiles.Length);
+        		foreach(var filePath in configFiles){
+        			specificFiles.Add(filePath);
+        		}
+
+        		var startTime2 = DateTime.Now;
+                var maxConcurrency2 = Math.Max(1, Environment.ProcessorCount/2);
+                var semaphore2 = new SemaphoreSlim(maxConcurrency2);
+                var GreylistHashes= new ConcurrentDictionary<string,string>();
+                var tasks = new List<Task>();
+                foreach(var gr in specificFiles){
+                	semaphore2.Wait();
+                	tasks.Add(Task.Run(() => HashFileByName(gr, GreylistHashes, semaphore2)));
+                }
+                Task.WaitAll(tasks.ToArray());
+                var endTime2 = DateTime.Now;
+                var duration2 = endTime2 - startTime2;
+
+                return GreylistHashes;
+        	}
+
+        	/// <summary>
+        	/// The key is the part of the path after the first occurrence of yy. With an empty yy,
+        	/// IndexOf returns 0 and the whole path is the key.
+        	/// </summary>
+        	internal static void HashRelativeFile(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore,string yy){
+        		try{
+        			string fileHash = ComputeFileHash(filePath);
+        			var relativePath = GetBasePath(filePath, yy );
+        			fileHashes.TryAdd(relativePath,fileHash);
+        		}
+        		finally{
+        			semaphore.Release();
+        		}
+        	}
+        	internal static void HashFileByName(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore){
+        		try{
+        			string fileHash = ComputeFileHash(filePath);
+        			var relativePath = Path.GetFileName(filePath);
+        			fileHashes.TryAdd(relativePath,fileHash);
+        		}
+        		finally{
+        			semaphore.Release();
+        		}
+        	}
+        //hash Generator here
+        	internal static string ComputeFileHash(string filePath){
+        		// SequentialScan hints read-ahead for the single forward pass, and FileShare.Read
+        		// lets other readers open the file during hashing.
+        		using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan)){
+        			byte[] buffer = new byte[512];
+        			int bytesRead;
+        			var algorithm = new xxHashSharp.xxHash(512);
+        			while((bytesRead =stream.Read(buffer, 0, buffer.Length))>0){
+        				algorithm.update(buffer, 0, bytesRead);
+        			}
+        			// The digest buffer is sized from the length the hasher reports.
+        			byte[] hash = new byte[algorithm.digestLong()];
+        			algorithm.digest(hash, 0);
+        			System.Text.StringBuilder result = new System.Text.StringBuilder();
+        			// Each digest byte is appended in order using the same per-byte format, so
+        			// equal file contents always give equal strings.
+        			foreach(byte b in hash){
+        				result.Append(b.ToString(StringDecoder.Lookup.Hx372tSCixx(-1675864589 ^ -1675862531)));
+        			}
+        			return result.ToString();
+        		}
+        	}
+            /// <summary>
+            /// The breakpoint text itself is excluded from the result.
+            /// </summary>
+            private static string GetBasePath(string fullPath, string breakpoint){
+                var index = fullPath.IndexOf(breakpoint);
+                return fullPath.Substring(index+breakpoint.Length);
+            }
+        }
+    }
+}

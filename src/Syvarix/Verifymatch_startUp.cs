@@ -1,0 +1,72 @@
+using System.IO;
+using System.Collections.Concurrent;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading.Tasks;
+using BepInEx;
+using UnityEngine;
+
+namespace Syvarix;
+
+public class Verifymatch_startUp
+{
+    internal static void SendAck(string rpc, ZNetPeer peer)
+    {
+        ZLog.Log("Verifymatch  【The public can access mods used by the server】【公开服务器所使用的mod】");
+        var zpackage = new ZPackage();
+        zpackage.Write(Verifymatch.SecondaryText);
+        peer.m_rpc.Invoke(rpc, [zpackage]);
+    }
+
+    internal static void SendServerSettings(string rpc, ZNetPeer peer, int tt)
+    {
+        if (ZNet.instance.IsServer())
+        {
+            var dictionary = new ConcurrentDictionary<string, string>();
+            dictionary.TryAdd("Method", Verifymatch.SecondaryText ?? "");
+            dictionary.TryAdd("BepInVersion", $"{ConfigStore.ConfigStoreHolder.ConfigStoreData.Values["BepInVersion"]}");
+            dictionary.TryAdd("Platform", $"{ConfigStore.ConfigStoreHolder.ConfigStoreData.Values["Platfrom"]}");
+            byte[] dataBuffer;
+            using (var memoryStream = new MemoryStream())
+            {
+                var binaryFormatter = new BinaryFormatter();
+                binaryFormatter.Serialize(memoryStream, dictionary);
+                dataBuffer = memoryStream.ToArray();
+            }
+
+            var zpackage = new ZPackage();
+            zpackage.Write(tt);
+            zpackage.Write(dataBuffer);
+            peer.m_rpc.Invoke(rpc, [zpackage]);
+        }
+    }
+
+    internal static void ResendVerification()
+    {
+        var item = Verifymatch_Method.GetServerPeerInfo().Item2;
+        if (item != null)
+        {
+            Verifymatch.IsClientSyncActive = false;
+            if (Verifymatch.StartupMessage != null) SendFileHashes(Verifymatch.StartupMessage, item, 1);
+        }
+    }
+
+    internal static bool IsGameInstanceReady()
+    {
+        return ReflectionInvokers.ReflectionCaller.GetFieldValue<bool>(Game.instance, "m_playerProfile");
+    }
+
+    internal static async void SendFileHashes(string rpc, ZNetPeer peer, int tt)
+    {
+        var content = await Task.Run(() =>
+        {
+            Debug.Log("Attempting to read file: ");
+            var filePath = Path.Combine(new[] { Paths.GameRootPath }) + Verifymatch.SecondaryText;
+            return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(filePath));
+        });
+        byte[] dataBuffer = content; 
+        var zpackage = new ZPackage();
+        zpackage.Write(tt);
+        zpackage.Write(dataBuffer);
+        peer.m_rpc.Invoke(rpc, [zpackage]);
+    }
+}
