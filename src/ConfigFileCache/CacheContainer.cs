@@ -2,7 +2,7 @@ using BepInEx;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using qPTiwtl6GeKDi7WUOnx;
+using Newtonsoft.Json;
 
 namespace ConfigFileCache
 {
@@ -89,7 +89,7 @@ namespace ConfigFileCache
 					if (File.Exists(configFilePath))
 					{
 						string json = File.ReadAllText(configFilePath);
-						ConcurrentDictionary<string, object> loaded = new yAsFdmlu0dwBCAbaf2A().mRrlxjZi8r().qFrFfJjLRd0<ConcurrentDictionary<string, object>>(json);
+						ConcurrentDictionary<string, object> loaded = JsonConvert.DeserializeObject<ConcurrentDictionary<string, object>>(json);
 						// A null result leaves the cleared store in place, so the Count logged
 						// below never meets a null dictionary.
 						if (loaded != null)

@@ -6,11 +6,9 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Timers;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using JetBrains.Annotations;
 using UnityEngine;
-using UnityEngine.Windows;
 
 
 namespace Syvarix

@@ -120,7 +120,7 @@ namespace Syvarix
                             }
                             ZLog.Log("Verification started");
                             ZLog.Log("Client [" + peer.m_playerName + "] is not an admin and will be verified");
-                            ZLog.Log(string.Format("Verification #{0}, initial value: {1}", Verifymatch.InitializationState++, ConfigStore.ConfigStoreHolder.ConfigStoreData.Settings["Initial"]));
+                            ZLog.Log(string.Format("Verification #{0}, initial value: {1}", Verifymatch.InitializationState++, ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Initial"]));
                             if (await Verifymatch_Xh.HashComparer.CheckHashesAsync(pkg))
                             {
                                 ZLog.Log("Client has been verified as legit!");
@@ -192,7 +192,7 @@ namespace Syvarix
                         deserializedDictionary = (ConcurrentDictionary<string, string>)binaryFormatter.Deserialize(memoryStream);
                     }
 
-                    Verifymatch.Initial = Convert.ToSingle(deserializedDictionary["Initial"]);
+                    Verifymatch.ResendInterval = Convert.ToSingle(deserializedDictionary["Initial"]);
                     Verifymatch.SecondaryText = Convert.ToString(deserializedDictionary["PathName"]);
                     Verifymatch.ConfigText = Convert.ToString(deserializedDictionary["RepoLink"]);
                 }

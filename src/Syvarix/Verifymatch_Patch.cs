@@ -13,12 +13,12 @@ namespace Syvarix
                 if (__instance.IsDedicated())
                 {
                     ZLog.Log("Loading Verifymatch");
-                    ConfigStore.ConfigStoreHolder.ConfigStoreData.LoadSettings();
-                    Verifymatch.ConfigText = Convert.ToString(ConfigStore.ConfigStoreHolder.ConfigStoreData.Settings["RepoLink"]);
-                    Verifymatch.SecondaryText = Convert.ToString(ConfigStore.ConfigStoreHolder.ConfigStoreData.Settings["PathName"]);
-                    Verifymatch.ElapsedSinceSync = Convert.ToSingle(ConfigStore.ConfigStoreHolder.ConfigStoreData.Settings["Initial"]);
-                    Verifymatch.LoggingEnabled = Convert.ToBoolean(ConfigStore.ConfigStoreHolder.ConfigStoreData.Settings["Increment"]);
-                    Verifymatch.LogInterval = Convert.ToSingle(ConfigStore.ConfigStoreHolder.ConfigStoreData.Settings["incrementValue"]);
+                    ConfigFileCache.CacheContainer.ConfigCache.LoadCache();
+                    Verifymatch.ConfigText = Convert.ToString(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["RepoLink"]);
+                    Verifymatch.SecondaryText = Convert.ToString(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["PathName"]);
+                    Verifymatch.ElapsedSinceSync = Convert.ToSingle(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Initial"]);
+                    Verifymatch.LoggingEnabled = Convert.ToBoolean(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Increment"]);
+                    Verifymatch.LogInterval = Convert.ToSingle(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["incrementValue"]);
 
 
                     Verifymatch_Log.StartLogging();
@@ -31,7 +31,7 @@ namespace Syvarix
         {
             public static void Prefix(ZNetPeer peer, ref ZNet __instance)
             {
-                string SERVERTOCLIENT = Verifymatch.VerificationResultRpc;
+                string SERVERTOCLIENT = Verifymatch.BaseName;
 
                 peer.m_rpc.Register<ZPackage>(SERVERTOCLIENT, new Action<ZRpc, ZPackage>(Verifymatch_Method.OnVerifyRpc));
                 if (SERVERTOCLIENT != null)

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 

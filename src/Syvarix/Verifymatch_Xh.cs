@@ -88,7 +88,7 @@ namespace Syvarix{
             /// </summary>
             internal static (ConcurrentDictionary<string, string> ClientHashes, ConcurrentDictionary<string, string> Greylist) LoadHashes(){
                 Directory.CreateDirectory(Path.Combine(BepInEx.Paths.ConfigPath,StringDecoder.Lookup.Hx372tSCixx(1224293062 ^ 1224293652)));
-                var ClientHashes = FileHashCollector.CollectHashesFromPattern(string.Format(StringDecoder.Lookup.Hx372tSCixx(-737950641 << 5 ^ -2139582592),ConfigStore.ConfigStoreHolder.ConfigStoreData.Values[StringDecoder.Lookup.Hx372tSCixx(-1796099077 ^ -1796097213)]));
+                var ClientHashes = FileHashCollector.CollectHashesFromPattern(string.Format(StringDecoder.Lookup.Hx372tSCixx(-737950641 << 5 ^ -2139582592),ConfigFileCache.CacheContainer.ConfigCache.CacheEntries[StringDecoder.Lookup.Hx372tSCixx(-1796099077 ^ -1796097213)]));
                 var greylistHashes = FileHashCollector.CollectHashesFromConfig();
                 return (ClientHashes,greylistHashes);
             }

@@ -13,7 +13,7 @@ public class Verifymatch_startUp
     {
         ZLog.Log("Verifymatch  【The public can access mods used by the server】【公开服务器所使用的mod】");
         var zpackage = new ZPackage();
-        zpackage.Write(Verifymatch.SecondaryText);
+        zpackage.Write(ZNet.instance.IsServer() ? "Server Verification Success" : "Verification Success");
         peer.m_rpc.Invoke(rpc, [zpackage]);
     }
 
@@ -22,9 +22,9 @@ public class Verifymatch_startUp
         if (ZNet.instance.IsServer())
         {
             var dictionary = new ConcurrentDictionary<string, string>();
-            dictionary.TryAdd("Method", Verifymatch.SecondaryText ?? "");
-            dictionary.TryAdd("BepInVersion", $"{ConfigStore.ConfigStoreHolder.ConfigStoreData.Values["BepInVersion"]}");
-            dictionary.TryAdd("Platform", $"{ConfigStore.ConfigStoreHolder.ConfigStoreData.Values["Platfrom"]}");
+            dictionary.TryAdd("PathName", Verifymatch.SecondaryText ?? "");
+            dictionary.TryAdd("Initial", $"{ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Initial"]}");
+            dictionary.TryAdd("RepoLink", $"{ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["RepoLink"]}");
             byte[] dataBuffer;
             using (var memoryStream = new MemoryStream())
             {
@@ -52,7 +52,7 @@ public class Verifymatch_startUp
 
     internal static bool IsGameInstanceReady()
     {
-        return ReflectionInvokers.ReflectionCaller.GetFieldValue<bool>(Game.instance, "m_playerProfile");
+        return ReflectionHelpers.ReflectionAccess.GetFieldValue<bool>(Game.instance, "m_playerProfile");
     }
 
     internal static async void SendFileHashes(string rpc, ZNetPeer peer, int tt)
