@@ -84,6 +84,7 @@ namespace GameHost
         /// <summary>One frame: posted work, then received RPCs, then the plugins' Update.</summary>
         public void Frame(float deltaTime)
         {
+            SynchronizationContext previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(Context);
             Time.deltaTime = deltaTime;
             Context.RunPosted();
@@ -97,6 +98,7 @@ namespace GameHost
                 ZLog.LogError(e);
             }
             Input.PressedThisFrame.Clear();
+            SynchronizationContext.SetSynchronizationContext(previous);
         }
 
         private static void Call(BaseUnityPlugin plugin, string method)
