@@ -58,6 +58,13 @@ namespace Syvarix.Tests
             }
             return default(T);
         }
+
+        public void Clear()
+        {
+            while (Received.TryDequeue(out _))
+            {
+            }
+        }
     }
 
     [Collection("Plugin")]

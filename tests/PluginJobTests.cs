@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Runtime.Serialization;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using BepInEx;
@@ -111,6 +113,144 @@ namespace Syvarix.Tests
             other.Rpc.Invoke("PlayerBase", token);
             Pump(() => other.Take<object>("Error") != null, other);
             Assert.Equal((int)ZNet.ConnectionStatus.ErrorVersion, other.Take<int>("Error"));
+        }
+
+        private static ZPackage Package(int type, byte[] data)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(type);
+            pkg.Write(data);
+            return pkg;
+        }
+
+        private static byte[] Serialized(object settings)
+        {
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, settings);
+            return stream.ToArray();
+        }
+
+        private static ZPackage Verdict()
+        {
+            var pkg = new ZPackage();
+            pkg.Write(2);
+            pkg.Write(true);
+            return pkg;
+        }
+
+        [Fact]
+        public void ClientAnswersTheServerSettingsWithTheHashesOfItsFiles()
+        {
+            string mods = Path.Combine(Paths.GameRootPath, "mods");
+            Directory.CreateDirectory(Path.Combine(mods, "sub"));
+            File.WriteAllText(Path.Combine(mods, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(mods, "sub", "b.txt"), "b");
+            File.WriteAllText(Path.Combine(mods, "c.log"), "c");
+            var (_, other) = StartClient();
+            Verifymatch.ElapsedSinceSync = 0f;
+            var settings = new ConcurrentDictionary<string, string> { ["PathName"] = "/mods/*.txt", ["Initial"] = "3", ["RepoLink"] = "mods" };
+
+            other.Rpc.Invoke("Piece", Package(1, Serialized(settings)));
+            Pump(() => other.Take<ZPackage>("Piece") != null, other);
+
+            var answer = other.Take<ZPackage>("Piece");
+            Assert.Equal(1, answer.ReadInt());
+            var hashes = Verifymatch_CUtils.DeserializeHashDictionary(answer.ReadByteArray());
+            Assert.Equal(new[] { "/a.txt", "/sub/b.txt" }, hashes.Keys.OrderBy(key => key));
+            Assert.Equal(Verifymatch_Xh.FileHashCollector.ComputeFileHash(Path.Combine(mods, "a.txt")), hashes["/a.txt"]);
+            Assert.Equal(3f, Verifymatch.ResendInterval);
+
+            Verifymatch.IsClientSyncActive = false;
+            other.Rpc.Invoke("Piece", Verdict());
+            Pump(() => Verifymatch.IsClientSyncActive, other);
+        }
+
+        [Fact]
+        public void ClientRejectsSettingsOfAnotherType()
+        {
+            var pkg = new ZPackage(Package(1, Serialized(new List<string> { "PathName" })).GetArray());
+            pkg.ReadInt();
+
+            Assert.Throws<SerializationException>(() => Verifymatch_Method.VerificationFlow.ConfigSync2.ApplyReceivedConfig(pkg));
+        }
+
+        [Fact]
+        public void AdminIsVerifiedWithoutACheck()
+        {
+            var (other, peer) = Connect(StartServer());
+            string adminList = Path.Combine(Paths.GameRootPath, "adminlist.txt");
+            File.WriteAllText(adminList, IPAddress.Loopback + "\n");
+            try
+            {
+                other.Rpc.Invoke("Piece", Package(1, Verifymatch_CUtils.SerializeHashDictionary(new ConcurrentDictionary<string, string>())));
+                Pump(() => Verifymatch_Method.VerifiedPeers.Contains(peer.m_rpc), other);
+            }
+            finally
+            {
+                File.Delete(adminList);
+            }
+        }
+
+        [Fact]
+        public void PeerInfoFromAnUnverifiedClientIsRefusedAndFromAVerifiedOneAccepted()
+        {
+            var (other, peer) = Connect(StartServer());
+            var peerInfo = new ZPackage();
+            peerInfo.Write("Bob");
+
+            other.Rpc.Invoke("PeerInfo", peerInfo);
+            Pump(() => other.Take<object>("Error") != null, other);
+            Assert.Equal((int)ZNet.ConnectionStatus.ErrorVersion, other.Take<int>("Error"));
+            Assert.Equal("", peer.m_playerName);
+
+            Verifymatch_Method.VerifiedPeers.Add(peer.m_rpc);
+            other.Rpc.Invoke("PeerInfo", peerInfo);
+            Pump(() => other.Take<ZPackage>("PeerInfo") != null, other);
+            Assert.Equal("Bob", peer.m_playerName);
+        }
+
+        [Fact]
+        public void ClosedConnectionLeavesTheVerifiedList()
+        {
+            var server = StartServer();
+            var (other, peer) = Connect(server);
+            Verifymatch_Method.VerifiedPeers.Add(peer.m_rpc);
+
+            other.Socket.Close();
+            Pump(() => !server.m_peers.Contains(peer));
+
+            Assert.DoesNotContain(peer.m_rpc, Verifymatch_Method.VerifiedPeers);
+        }
+
+        [Fact]
+        public void ClientResendsItsHashesAfterAVerdictUntilTheGameIsReady()
+        {
+            var (_, other) = StartClient();
+            Game.instance.m_playerProfile = false;
+            Verifymatch.ResendInterval = 1f;
+            Verifymatch.ElapsedSinceSync = 0f;
+            Verifymatch.SecondaryText = "/mods/*.txt";
+
+            other.Rpc.Invoke("Piece", Verdict());
+            Pump(() => Verifymatch.IsClientSyncActive, other);
+            other.Clear();
+            Fixture.Host.Frame(0.6f);
+            Assert.True(Verifymatch.IsClientSyncActive);
+            Pump(() => other.Take<ZPackage>("Piece") != null, other, 0.6f);
+            Assert.Equal(1, other.Take<ZPackage>("Piece").ReadInt());
+
+            other.Rpc.Invoke("Piece", Verdict());
+            Pump(() => Verifymatch.IsClientSyncActive, other);
+            other.Clear();
+            Input.PressedThisFrame.Add(KeyCode.F3);
+            Pump(() => other.Take<ZPackage>("Piece") != null, other);
+
+            other.Rpc.Invoke("Piece", Verdict());
+            Pump(() => Verifymatch.IsClientSyncActive, other);
+            Game.instance.m_playerProfile = true;
+            Fixture.Host.Frame(0f);
+            Assert.False(Verifymatch.IsClientSyncActive);
+            Game.instance.m_playerProfile = false;
         }
     }
 }
