@@ -5,6 +5,7 @@ using System.Net;
 using System.Runtime.Serialization;
 using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
 using BepInEx;
 using ConfigFileCache;
 using HarmonyLib;
@@ -93,6 +94,7 @@ namespace Syvarix.Tests
             finally
             {
                 Verifymatch_Log.LogTimer.Dispose();
+                Thread.Sleep(200); // a tick already queued may still write the file
             }
         }
 
