@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using Syvarix;
 using Xunit;
 
 namespace Syvarix.Tests
