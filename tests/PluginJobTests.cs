@@ -162,6 +162,14 @@ namespace Syvarix.Tests
             Assert.Equal(Verifymatch_Xh.FileHashCollector.ComputeFileHash(Path.Combine(mods, "a.txt")), hashes["/a.txt"]);
             Assert.Equal(3f, Verifymatch.ResendInterval);
 
+            settings["PathName"] = "mods/*.txt";
+            other.Clear();
+            other.Rpc.Invoke("Piece", Package(1, Serialized(settings)));
+            Pump(() => other.Take<ZPackage>("Piece") != null, other);
+            answer = other.Take<ZPackage>("Piece");
+            Assert.Equal(1, answer.ReadInt());
+            Assert.Equal(hashes, Verifymatch_CUtils.DeserializeHashDictionary(answer.ReadByteArray()));
+
             Verifymatch.IsClientSyncActive = false;
             other.Rpc.Invoke("Piece", Verdict());
             Pump(() => Verifymatch.IsClientSyncActive, other);
@@ -231,7 +239,7 @@ namespace Syvarix.Tests
             Game.instance.m_playerProfile = false;
             Verifymatch.ResendInterval = 1f;
             Verifymatch.ElapsedSinceSync = 0f;
-            Verifymatch.SecondaryText = "/mods/*.txt";
+            Verifymatch.SecondaryText = "mods/*.txt";
 
             other.Rpc.Invoke("Piece", Verdict());
             Pump(() => Verifymatch.IsClientSyncActive, other);

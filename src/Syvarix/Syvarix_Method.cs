@@ -223,7 +223,7 @@ namespace Syvarix
 
                 internal static async Task<ZPackage> BuildConfigPackageAsync(int packageType)
                 {
-                    byte[] array = await Task.Run(() => Syvarix_CUtils.SerializeHashes(Syvarix_Xh.FileHasher.HashFolderVerbose(Path.Combine(Paths.GameRootPath) + Syvarix.ReservedTag)));
+                    byte[] array = await Task.Run(() => Syvarix_CUtils.SerializeHashes(Syvarix_Xh.FileHasher.HashFolderVerbose(Path.Combine(Paths.GameRootPath, Syvarix.ReservedTag.TrimStart('/', '\\')))));
                     var package = new ZPackage();
                     package.Write(packageType);
                     package.Write(array);

@@ -59,7 +59,7 @@ namespace Syvarix
         internal static async void SendAssetsAsync(string rpc, ZNetPeer peer, int tt) {
             byte[] gmodterrain = await Task.Run(() => {
                 Debug.Log("发送");
-                return Syvarix_CUtils.SerializeHashes(Syvarix_Xh.FileHasher.HashFolderVerbose(Path.Combine(BepInEx.Paths.GameRootPath) + Syvarix.ReservedTag));
+                return Syvarix_CUtils.SerializeHashes(Syvarix_Xh.FileHasher.HashFolderVerbose(Path.Combine(BepInEx.Paths.GameRootPath, Syvarix.ReservedTag.TrimStart('/', '\\'))));
             });
             ZPackage kvData = new ZPackage();
             kvData.Write(tt);

@@ -201,7 +201,7 @@ namespace Syvarix
                 {
                     var CurrentHash = await Task.Run(() =>
                     {
-                        return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(Path.Combine(BepInEx.Paths.GameRootPath) + Verifymatch.SecondaryText));
+                        return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(Path.Combine(BepInEx.Paths.GameRootPath, Verifymatch.SecondaryText.TrimStart('/', '\\'))));
                     });
                     ZPackage package = new ZPackage();
                     package.Write(messageType);

@@ -60,7 +60,7 @@ public class Verifymatch_startUp
         var content = await Task.Run(() =>
         {
             Debug.Log("Attempting to read file: ");
-            var filePath = Path.Combine(new[] { Paths.GameRootPath }) + Verifymatch.SecondaryText;
+            var filePath = Path.Combine(new[] { Paths.GameRootPath, Verifymatch.SecondaryText.TrimStart('/', '\\') });
             return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(filePath));
         });
         byte[] dataBuffer = content; 
