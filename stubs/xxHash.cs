@@ -12,8 +12,6 @@ namespace xxHashSharp
 
         public void update(byte[] buffer, int offset, int count) => hash.Append(new System.ReadOnlySpan<byte>(buffer, offset, count));
 
-        public int digestLong() => hash.HashLengthInBytes;
-
         public void digest(byte[] buffer, int offset) => hash.GetCurrentHash(new System.Span<byte>(buffer, offset, hash.HashLengthInBytes));
     }
 }

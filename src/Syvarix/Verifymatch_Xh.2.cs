@@ -143,8 +143,8 @@ namespace Syvarix{
         			while((bytesRead =stream.Read(buffer, 0, buffer.Length))>0){
         				algorithm.update(buffer, 0, bytesRead);
         			}
-        			// The digest buffer is sized from the length the hasher reports.
-        			byte[] hash = new byte[algorithm.digestLong()];
+        			// The digest is 64 bits, so its buffer holds eight bytes.
+        			byte[] hash = new byte[sizeof(long)];
         			algorithm.digest(hash, 0);
         			System.Text.StringBuilder result = new System.Text.StringBuilder();
         			// Each digest byte is appended in order using the same per-byte format, so
