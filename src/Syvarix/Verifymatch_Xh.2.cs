@@ -41,7 +41,7 @@ namespace Syvarix{
                 Task.WaitAll(tasks.ToArray());
                 var endTime = DateTime.Now;
                 ZLog.Log("Server Side Files: Playground");
-                ZLog.Log($"Processed {processedFiles} files in {String.Empty}"); 
+                ZLog.Log($"Processed {processedFiles} files in {endTime - startTime}"); 
                 ZLog.Log("Files Have Root Local Paths in a dictionary and of a Concurrent type! (You Should See this.)");
                 ZLog.Log("");
                 return fileHashes;
