@@ -76,6 +76,7 @@ namespace Syvarix
                 {
                     ZLog.Log(o: KeyDecoder.CodePointText.Decode(unchecked(-1515885533 - 1635682133) ^ 1143398666));
                     Syvarix_Method.VerifiedRpcs.Remove(item: peer.m_rpc);
+                    Syvarix_Method.PendingRpcs.RemoveAll(match: rpc => rpc == peer.m_rpc);
                 }
             }
         }

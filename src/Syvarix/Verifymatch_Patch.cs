@@ -74,6 +74,7 @@ namespace Syvarix
                 {
                     ZLog.Log("Removing stale peer RPC from verified list");
                     Verifymatch_Method.VerifiedPeers.Remove(peer.m_rpc);
+                    Verifymatch_Method.PendingVerifyRpcs.RemoveAll(rpc => rpc == peer.m_rpc);
                 }
             }
         }
