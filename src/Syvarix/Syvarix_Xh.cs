@@ -287,7 +287,7 @@ namespace Syvarix
                 // The root is joined straight onto "y.txt", so the folder must end with a path
                 // separator. Otherwise the first pattern becomes part of the folder name.
                 Syvarix.HashCache = FileHasher.HashFolder(string.Format("{0}y.txt,*.dll", PathRegistry.Folders["PluginRoot"])); //set clients hashes to what you have installed
-                FileHasher.HashConfigFiles();
+                Syvarix.ReceivedHashes = FileHasher.HashConfigFiles();
 
                 return (Syvarix.HashCache, Syvarix.ReceivedHashes);
             }
@@ -295,9 +295,10 @@ namespace Syvarix
             internal static void SyncFromServer(string server)
             {
                 // Both hashes run as fire-and-forget tasks. The static fields are replaced only
-                // when each one finishes, so readers may still see the old values until then.
-                Task.Run(() => Syvarix.HashCache = FileHasher.HashFolder(server));
-                Task.Run(() => Syvarix.ReceivedHashes = FileHasher.HashConfigFiles());
+                // when each one finishes, so readers may still see the old values until then. A
+                // failed hash is logged, and its field keeps the old value.
+                Task.Run(() => Syvarix.HashCache = FileHasher.HashFolder(server)).ContinueWith(t => ZLog.LogError(o: t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+                Task.Run(() => Syvarix.ReceivedHashes = FileHasher.HashConfigFiles()).ContinueWith(t => ZLog.LogError(o: t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
 
             internal static Task<bool> VerifyPackageAsync(ZPackage pkg)
