@@ -35,15 +35,15 @@ namespace Syvarix.Tests
         public void DedicatedServerStartTakesItsSettingsAndWritesTheLog()
         {
             File.Delete(Path.Combine(Paths.ConfigPath, "log.txt"));
-            Verifymatch.ConfigText = Verifymatch.SecondaryText = null;
+            Verifymatch.PathBreakpoint = Verifymatch.FilePattern = null;
 
             StartClient();
-            Assert.Null(Verifymatch.SecondaryText);
+            Assert.Null(Verifymatch.FilePattern);
             Assert.False(File.Exists(Path.Combine(Paths.ConfigPath, "log.txt")));
 
             StartServer();
-            Assert.Equal("mods", Verifymatch.ConfigText);
-            Assert.Equal("/mods/*.txt", Verifymatch.SecondaryText);
+            Assert.Equal("mods", Verifymatch.PathBreakpoint);
+            Assert.Equal("/mods/*.txt", Verifymatch.FilePattern);
             Assert.False(Verifymatch.LoggingEnabled);
             Assert.Equal(40f, Verifymatch.LogInterval);
             Assert.Contains("Conditional logging", File.ReadAllText(Path.Combine(Paths.ConfigPath, "log.txt")));
@@ -239,7 +239,7 @@ namespace Syvarix.Tests
             Game.instance.m_playerProfile = false;
             Verifymatch.ResendInterval = 1f;
             Verifymatch.ElapsedSinceSync = 0f;
-            Verifymatch.SecondaryText = "mods/*.txt";
+            Verifymatch.FilePattern = "mods/*.txt";
 
             other.Rpc.Invoke("Piece", Verdict());
             Pump(() => Verifymatch.IsClientSyncActive, other);

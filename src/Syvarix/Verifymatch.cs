@@ -34,25 +34,25 @@ namespace Syvarix
         internal static float ResendInterval;
 
         [CanBeNull]
-        internal static string ConfigText;
+        internal static string PathBreakpoint;
         [CanBeNull]
-        internal static string SecondaryText;
+        internal static string FilePattern;
 
-        internal static int InitializationState;
+        internal static int VerificationNumber;
         internal static float ElapsedSinceSync;
 
         [CanBeNull]
-        internal static string StartupMessage;
+        internal static string VerifyRequestRpc;
 
         [CanBeNull]
-        internal static string BaseName;
+        internal static string VerificationResultRpc;
 
         public void Awake()
         {
-            Verifymatch.InitializationState = 1;
+            Verifymatch.VerificationNumber = 1;
             Verifymatch.ElapsedSinceSync = 0f;
-            StartupMessage = "Piece";
-            BaseName = "PlayerBase";
+            VerifyRequestRpc = "Piece";
+            VerificationResultRpc = "PlayerBase";
 
             base.Logger.LogInfo("Verifymatch Awake");
             HarmonyInstance.PatchAll();

@@ -120,7 +120,7 @@ namespace Syvarix
                             }
                             ZLog.Log("Verification started");
                             ZLog.Log("Client [" + peer.m_playerName + "] is not an admin and will be verified");
-                            ZLog.Log(string.Format("Verification #{0}, initial value: {1}", Verifymatch.InitializationState++, ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Initial"]));
+                            ZLog.Log(string.Format("Verification #{0}, initial value: {1}", Verifymatch.VerificationNumber++, ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Initial"]));
                             if (await Verifymatch_Xh.HashComparer.CheckHashesAsync(pkg))
                             {
                                 ZLog.Log("Client has been verified as legit!");
@@ -134,7 +134,7 @@ namespace Syvarix
                                 ZPackage verificationPackage = new ZPackage();
                                 verificationPackage.Write(2);
                                 verificationPackage.Write(isVersionVerified);
-                                rpc.Invoke(Verifymatch.StartupMessage, new object[] { verificationPackage });
+                                rpc.Invoke(Verifymatch.VerifyRequestRpc, new object[] { verificationPackage });
                                 break;
                             }
                             ZLog.Log("Server has failed to verify client");
@@ -164,7 +164,7 @@ namespace Syvarix
                             // type 1 means we asked for their data, now we have it
                             ApplyReceivedConfig(pkg);
                             ZPackage package = await BuildConfigPackageAsync(1);
-                            rpc.Invoke(Verifymatch.StartupMessage, new object[] { package });
+                            rpc.Invoke(Verifymatch.VerifyRequestRpc, new object[] { package });
                             break;
                         case 2:
                             // type 2 means they told us the results of our verification
@@ -193,15 +193,15 @@ namespace Syvarix
                     }
 
                     Verifymatch.ResendInterval = Convert.ToSingle(deserializedDictionary["Initial"]);
-                    Verifymatch.SecondaryText = Convert.ToString(deserializedDictionary["PathName"]);
-                    Verifymatch.ConfigText = Convert.ToString(deserializedDictionary["RepoLink"]);
+                    Verifymatch.FilePattern = Convert.ToString(deserializedDictionary["PathName"]);
+                    Verifymatch.PathBreakpoint = Convert.ToString(deserializedDictionary["RepoLink"]);
                 }
 
                 internal static async Task<ZPackage> BuildConfigPackageAsync(int messageType)
                 {
                     var CurrentHash = await Task.Run(() =>
                     {
-                        return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(Path.Combine(BepInEx.Paths.GameRootPath, Verifymatch.SecondaryText.TrimStart('/', '\\'))));
+                        return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(Path.Combine(BepInEx.Paths.GameRootPath, Verifymatch.FilePattern.TrimStart('/', '\\'))));
                     });
                     ZPackage package = new ZPackage();
                     package.Write(messageType);

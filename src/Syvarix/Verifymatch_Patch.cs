@@ -14,8 +14,8 @@ namespace Syvarix
                 {
                     ZLog.Log("Loading Verifymatch");
                     ConfigFileCache.CacheContainer.ConfigCache.LoadCache();
-                    Verifymatch.ConfigText = Convert.ToString(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["RepoLink"]);
-                    Verifymatch.SecondaryText = Convert.ToString(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["PathName"]);
+                    Verifymatch.PathBreakpoint = Convert.ToString(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["RepoLink"]);
+                    Verifymatch.FilePattern = Convert.ToString(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["PathName"]);
                     Verifymatch.ElapsedSinceSync = Convert.ToSingle(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Initial"]);
                     Verifymatch.LoggingEnabled = Convert.ToBoolean(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Increment"]);
                     Verifymatch.LogInterval = Convert.ToSingle(ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["incrementValue"]);
@@ -31,7 +31,7 @@ namespace Syvarix
         {
             public static void Prefix(ZNetPeer peer, ref ZNet __instance)
             {
-                string SERVERTOCLIENT = Verifymatch.BaseName;
+                string SERVERTOCLIENT = Verifymatch.VerificationResultRpc;
 
                 peer.m_rpc.Register<ZPackage>(SERVERTOCLIENT, new Action<ZRpc, ZPackage>(Verifymatch_Method.OnVerifyRpc));
                 if (SERVERTOCLIENT != null)
@@ -39,7 +39,7 @@ namespace Syvarix
                     Verifymatch_startUp.SendAck(SERVERTOCLIENT, peer);
                 }
 
-                string CLIENTTOSERVER = Verifymatch.StartupMessage;
+                string CLIENTTOSERVER = Verifymatch.VerifyRequestRpc;
 
                 peer.m_rpc.Register<ZPackage>(CLIENTTOSERVER, new Action<ZRpc, ZPackage>(Verifymatch_Method.HandleVerifyRequest));
                 if (CLIENTTOSERVER != null)

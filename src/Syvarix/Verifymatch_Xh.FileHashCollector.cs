@@ -34,7 +34,7 @@ namespace Syvarix{
                     // WaitAll as an AggregateException.
                     semaphore.Wait();
                     tasks.Add(Task.Run(() => 
-                    HashRelativeFile(filePath, fileHashes, semaphore, Verifymatch.ConfigText ?? string.Empty)));
+                    HashRelativeFile(filePath, fileHashes, semaphore, Verifymatch.PathBreakpoint ?? string.Empty)));
                     // Counts files scheduled, not files hashed successfully.
                     Interlocked.Increment(ref processedFiles);
                 }
@@ -68,7 +68,7 @@ namespace Syvarix{
                 foreach (var filePath in filePaths){
                     semaphore.Wait();
                     tasks.Add(Task.Run(() => 
-                    HashRelativeFile(filePath, fileHashes, semaphore, Verifymatch.ConfigText ?? string.Empty)));
+                    HashRelativeFile(filePath, fileHashes, semaphore, Verifymatch.PathBreakpoint ?? string.Empty)));
                     Interlocked.Increment(ref processedFiles);
                 }
                 Task.WaitAll(tasks.ToArray());

@@ -22,7 +22,7 @@ public class Verifymatch_startUp
         if (ZNet.instance.IsServer())
         {
             var dictionary = new ConcurrentDictionary<string, string>();
-            dictionary.TryAdd("PathName", Verifymatch.SecondaryText ?? "");
+            dictionary.TryAdd("PathName", Verifymatch.FilePattern ?? "");
             dictionary.TryAdd("Initial", $"{ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["Initial"]}");
             dictionary.TryAdd("RepoLink", $"{ConfigFileCache.CacheContainer.ConfigCache.CacheEntries["RepoLink"]}");
             byte[] dataBuffer;
@@ -46,7 +46,7 @@ public class Verifymatch_startUp
         if (item != null)
         {
             Verifymatch.IsClientSyncActive = false;
-            if (Verifymatch.StartupMessage != null) SendFileHashes(Verifymatch.StartupMessage, item, 1);
+            if (Verifymatch.VerifyRequestRpc != null) SendFileHashes(Verifymatch.VerifyRequestRpc, item, 1);
         }
     }
 
@@ -60,7 +60,7 @@ public class Verifymatch_startUp
         var content = await Task.Run(() =>
         {
             Debug.Log("Attempting to read file: ");
-            var filePath = Path.Combine(new[] { Paths.GameRootPath, Verifymatch.SecondaryText.TrimStart('/', '\\') });
+            var filePath = Path.Combine(new[] { Paths.GameRootPath, Verifymatch.FilePattern.TrimStart('/', '\\') });
             return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(filePath));
         });
         byte[] dataBuffer = content; 
