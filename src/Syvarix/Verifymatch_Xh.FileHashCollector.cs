@@ -12,13 +12,13 @@ using UnityEngine;
 namespace Syvarix{
 	public partial class Verifymatch_Xh{
         public class FileHashCollector{
-        	internal static ConcurrentDictionary<string,string> CollectHashesFromPattern(string folderPath){
-        		var DirPath = Path.GetDirectoryName(folderPath) ?? string.Empty;
-        		var FoldName = Path.GetFileName(folderPath).Split(',');
+        	internal static ConcurrentDictionary<string,string> CollectHashesFromPattern(string pathPattern){
+        		var directory = Path.GetDirectoryName(pathPattern) ?? string.Empty;
+        		var patterns = Path.GetFileName(pathPattern).Split(',');
         		List<string> filePaths = new List<string>();
         		
-        		foreach (var folder in FoldName){
-        			filePaths.AddRange(Directory.GetFiles(DirPath, folder.Trim(), SearchOption.AllDirectories));
+        		foreach (var pattern in patterns){
+        			filePaths.AddRange(Directory.GetFiles(directory, pattern.Trim(), SearchOption.AllDirectories));
         		}
                 var fileHashes = new ConcurrentDictionary<string,string>();
                 var startTime = DateTime.Now;
@@ -51,13 +51,13 @@ namespace Syvarix{
             /// Same collection as CollectHashesFromPattern, but it also logs each searched pattern
             /// and the elapsed time through Unity's log.
             /// </summary>
-            internal static ConcurrentDictionary<string,string> CollectHashesLogged(string folderPath){
-                var DirPath = Path.GetDirectoryName(folderPath) ?? string.Empty;
-                var FoldName = Path.GetFileName(folderPath).Split(',');
+            internal static ConcurrentDictionary<string,string> CollectHashesLogged(string pathPattern){
+                var directory = Path.GetDirectoryName(pathPattern) ?? string.Empty;
+                var patterns = Path.GetFileName(pathPattern).Split(',');
                 List<string> filePaths = new List<string>();
-                foreach (var folder in FoldName){
-                    ZLog.Log(StringDecoder.Lookup.Hx372tSCixx(-296916310 >> 5 ^ -9278387) + DirPath + "/" + folder.Trim());
-                    filePaths.AddRange(Directory.GetFiles(DirPath, folder.Trim(), SearchOption.AllDirectories));
+                foreach (var pattern in patterns){
+                    ZLog.Log(StringDecoder.Lookup.Hx372tSCixx(-296916310 >> 5 ^ -9278387) + directory + "/" + pattern.Trim());
+                    filePaths.AddRange(Directory.GetFiles(directory, pattern.Trim(), SearchOption.AllDirectories));
                 }
                 var fileHashes = new ConcurrentDictionary<string,string>();
                 var startTime = DateTime.Now;
@@ -75,7 +75,7 @@ namespace Syvarix{
                 var endTime = DateTime.Now;
                 var duration = endTime - startTime;
                 UnityEngine.Debug.Log("Client Side Files: Playground");
-                UnityEngine.Debug.Log($"Processed {processedFiles} files in {duration.ToString()}"); 
+                UnityEngine.Debug.Log($"Processed {processedFiles} files in {duration}"); 
                 UnityEngine.Debug.Log("Files Have Root Local Paths in a dictionary and of a Concurrent type! (You Should See this.)");
                 UnityEngine.Debug.Log("");
                 return fileHashes;
@@ -87,35 +87,27 @@ namespace Syvarix{
         		// subfolders collide, and which hash is kept depends on task timing.
         		var configFiles= Directory.GetFiles(Path.Combine(Paths.ConfigPath, "hk0DaO5ClkfNfMtyyF7"), "*.cfg", SearchOption.AllDirectories);
 
-        		var specificFiles = new List<string>(configFiles.Length);
-        		foreach(var filePath in configFiles){
-        			specificFiles.Add(filePath);
-        		}
-
-        		var startTime2 = DateTime.Now;
-                var maxConcurrency2 = Math.Max(1, Environment.ProcessorCount/2);
-                var semaphore2 = new SemaphoreSlim(maxConcurrency2);
-                var GreylistHashes= new ConcurrentDictionary<string,string>();
+                var maxConcurrency = Math.Max(1, Environment.ProcessorCount/2);
+                var semaphore = new SemaphoreSlim(maxConcurrency);
+                var greylistHashes= new ConcurrentDictionary<string,string>();
                 var tasks = new List<Task>();
-                foreach(var gr in specificFiles){
-                	semaphore2.Wait();
-                	tasks.Add(Task.Run(() => HashFileByName(gr, GreylistHashes, semaphore2)));
+                foreach(var configFile in configFiles){
+                	semaphore.Wait();
+                	tasks.Add(Task.Run(() => HashFileByName(configFile, greylistHashes, semaphore)));
                 }
                 Task.WaitAll(tasks.ToArray());
-                var endTime2 = DateTime.Now;
-                var duration2 = endTime2 - startTime2;
 
-                return GreylistHashes;
+                return greylistHashes;
         	}
 
         	/// <summary>
-        	/// The key is the part of the path after the first occurrence of yy. With an empty yy,
-        	/// IndexOf returns 0 and the whole path is the key.
+        	/// The key is the part of the path after the first occurrence of breakpoint. With an
+        	/// empty breakpoint, IndexOf returns 0 and the whole path is the key.
         	/// </summary>
-        	internal static void HashRelativeFile(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore,string yy){
+        	internal static void HashRelativeFile(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore, string breakpoint){
         		try{
         			string fileHash = ComputeFileHash(filePath);
-        			var relativePath = GetBasePath(filePath, yy );
+        			var relativePath = GetBasePath(filePath, breakpoint);
         			fileHashes.TryAdd(relativePath,fileHash);
         		}
         		finally{

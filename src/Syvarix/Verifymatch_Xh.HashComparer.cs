@@ -19,21 +19,21 @@ namespace Syvarix{
                 if(FilterGreylisted(clientHashes,greylistHashes).Count != FilterGreylisted(serverHashes,greylistHashes).Count){
                     // Except compares key and hash together, so a path present on both sides with
                     // different hashes appears in both lists.
-                    var x= FilterGreylisted(serverHashes,greylistHashes).Except(FilterGreylisted(clientHashes,greylistHashes)).ToList();
-                    var y=FilterGreylisted(clientHashes,greylistHashes).Except(FilterGreylisted(serverHashes,greylistHashes)).ToList();
+                    var serverOnly= FilterGreylisted(serverHashes,greylistHashes).Except(FilterGreylisted(clientHashes,greylistHashes)).ToList();
+                    var clientOnly=FilterGreylisted(clientHashes,greylistHashes).Except(FilterGreylisted(serverHashes,greylistHashes)).ToList();
                     // Numbering restarts at 1 for each list that is logged.
                     int index = 0;
-                    if(x.Any()){
+                    if(serverOnly.Any()){
                         index =1;
                         ZLog.Log(StringDecoder.Lookup.Hx372tSCixx(-827309010 ^ -827306952));
-                        foreach(var entry in x){
+                        foreach(var entry in serverOnly){
                             ZLog.Log($"{index++}. {entry.Key}");
                         }
                     }
-                    if(y.Any()){
+                    if(clientOnly.Any()){
                         index =1;
                         ZLog.Log(StringDecoder.Lookup.Hx372tSCixx(unchecked(-515434376 - -814733586) ^ 299301324));
-                        foreach(var entry in y){
+                        foreach(var entry in clientOnly){
                             ZLog.Log($"{index++}. {entry.Key}");
                         }
                     }
@@ -62,9 +62,9 @@ namespace Syvarix{
             /// Builds a new dictionary and leaves the inputs unchanged. An empty greylist keeps
             /// every entry.
             /// </summary>
-            internal static ConcurrentDictionary<string,string>FilterGreylisted(ConcurrentDictionary<string,string> Hashes, ConcurrentDictionary<string,string> greylist){
+            internal static ConcurrentDictionary<string,string>FilterGreylisted(ConcurrentDictionary<string,string> hashes, ConcurrentDictionary<string,string> greylist){
                 var filteredHashes = new ConcurrentDictionary<string,string>();
-                foreach (var hashEntry in Hashes){
+                foreach (var hashEntry in hashes){
                     if(!ContainsValue(hashEntry.Value,greylist)){
                         filteredHashes.TryAdd(hashEntry.Key, hashEntry.Value);
                     }
@@ -86,11 +86,11 @@ namespace Syvarix{
             /// Creates the config subfolder first so that reading from it does not fail on a fresh
             /// install. The search pattern is formatted from a config store value.
             /// </summary>
-            internal static (ConcurrentDictionary<string, string> ClientHashes, ConcurrentDictionary<string, string> Greylist) LoadHashes(){
+            internal static (ConcurrentDictionary<string, string> ServerHashes, ConcurrentDictionary<string, string> Greylist) LoadHashes(){
                 Directory.CreateDirectory(Path.Combine(BepInEx.Paths.ConfigPath,StringDecoder.Lookup.Hx372tSCixx(1224293062 ^ 1224293652)));
-                var ClientHashes = FileHashCollector.CollectHashesFromPattern(string.Format(StringDecoder.Lookup.Hx372tSCixx(-737950641 << 5 ^ -2139582592),ConfigFileCache.CacheContainer.ConfigCache.CacheEntries[StringDecoder.Lookup.Hx372tSCixx(-1796099077 ^ -1796097213)]));
+                var serverHashes = FileHashCollector.CollectHashesFromPattern(string.Format(StringDecoder.Lookup.Hx372tSCixx(-737950641 << 5 ^ -2139582592),ConfigFileCache.CacheContainer.ConfigCache.CacheEntries[StringDecoder.Lookup.Hx372tSCixx(-1796099077 ^ -1796097213)]));
                 var greylistHashes = FileHashCollector.CollectHashesFromConfig();
-                return (ClientHashes,greylistHashes);
+                return (serverHashes,greylistHashes);
             }
             public async Task RunHashesCheckAsync(){
                 await Task.Run(() => LoadHashes());
@@ -100,11 +100,11 @@ namespace Syvarix{
             /// hashes become the second.
             /// </summary>
             internal static async Task<bool> CheckHashesAsync(ZPackage pkg){
-                var ServerHashesBytes = pkg.ReadByteArray();
-                var ServerHashes = Verifymatch_CUtils.DeserializeHashDictionary(ServerHashesBytes);
+                var clientHashesBytes = pkg.ReadByteArray();
+                var clientHashes = Verifymatch_CUtils.DeserializeHashDictionary(clientHashesBytes);
                 ZLog.Log(StringDecoder.Lookup.Hx372tSCixx(-827309010 ^ -827306784));
                 var check = await Task.Run(() => LoadHashes());
-                return Compare(ServerHashes, check.ClientHashes, check.Greylist);
+                return Compare(clientHashes, check.ServerHashes, check.Greylist);
             }
         }
     }
