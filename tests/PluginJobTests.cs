@@ -181,7 +181,7 @@ namespace Syvarix.Tests
             var pkg = new ZPackage(Package(1, Serialized(new List<string> { "PathName" })).GetArray());
             pkg.ReadInt();
 
-            Assert.Throws<SerializationException>(() => Verifymatch_Method.VerificationFlow.ConfigSync2.ApplyReceivedConfig(pkg));
+            Assert.Throws<SerializationException>(() => Verifymatch_Method.VerificationFlow.ConfigSync.ApplyReceivedConfig(pkg));
         }
 
         [Fact]

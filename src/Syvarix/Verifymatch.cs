@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Timers;
 using BepInEx;
 using HarmonyLib;
 using JetBrains.Annotations;
@@ -49,8 +45,8 @@ namespace Syvarix
 
         public void Awake()
         {
-            Verifymatch.VerificationNumber = 1;
-            Verifymatch.ElapsedSinceSync = 0f;
+            VerificationNumber = 1;
+            ElapsedSinceSync = 0f;
             VerifyRequestRpc = "Piece";
             VerificationResultRpc = "PlayerBase";
 
@@ -72,8 +68,8 @@ namespace Syvarix
                 }
                 // With ResendInterval at 5 and frames of 0.02 seconds, a resend goes out after 250
                 // frames and the counter restarts.
-                ElapsedSinceSync += UnityEngine.Time.deltaTime;
-                if (ElapsedSinceSync >= Verifymatch.ResendInterval)
+                ElapsedSinceSync += Time.deltaTime;
+                if (ElapsedSinceSync >= ResendInterval)
                 {
                     Verifymatch_startUp.ResendVerification();
                     ElapsedSinceSync = 0f;

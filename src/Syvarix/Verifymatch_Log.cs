@@ -1,14 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Threading;
 using System.Timers;
 using BepInEx;
-using HarmonyLib;
 using JetBrains.Annotations;
-using UnityEngine;
 
 
 namespace Syvarix
@@ -16,7 +10,7 @@ namespace Syvarix
     public class Verifymatch_Log
     {
         [CanBeNull]
-        internal static System.Timers.Timer LogTimer;
+        internal static Timer LogTimer;
 
         public static void StartLogging()
         {
@@ -24,7 +18,7 @@ namespace Syvarix
             {
                 // The interval is passed in milliseconds, and the timer fires on a thread-pool
                 // thread rather than on Unity's main thread.
-                LogTimer = new System.Timers.Timer((double)Verifymatch.LogInterval);
+                LogTimer = new Timer(Verifymatch.LogInterval);
                 LogTimer.Elapsed += OnLogTimerElapsed;
                 LogTimer.Start();
                 return;
@@ -44,14 +38,14 @@ namespace Syvarix
 
         internal static void CreateLogFile()
         {
-            System.IO.File.WriteAllText(System.IO.Path.Combine(Paths.ConfigPath, "log.txt"), "<Game status>\n");
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "log.txt"), "<Game status>\n");
         }
 
         internal static void AppendLogLine(string message)
         {
-            string path = System.IO.Path.Combine(Paths.ConfigPath, "log.txt");
+            string path = Path.Combine(Paths.ConfigPath, "log.txt");
             string text = DateTime.Now.ToString() + " " + message + "\n";
-            System.IO.File.AppendAllText(path, text);
+            File.AppendAllText(path, text);
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Syvarix
             }
             else
             {
-                await VerificationFlow.ConfigSync2.SendConfigAsync(rpc, pkg);
+                await VerificationFlow.ConfigSync.SendConfigAsync(rpc, pkg);
             }
 
         }
@@ -56,12 +56,7 @@ namespace Syvarix
         {
             if (ZRoutedRpc.instance != null)
             {
-                ZNetPeer peer = Traverse.Create(ZNet.instance).Method("GetPeer", new object[] { rpc }).GetValue() as ZNetPeer;
-                if (peer != null)
-                {
-                    return peer;
-                }
-                return null;
+                return Traverse.Create(ZNet.instance).Method("GetPeer", new object[] { rpc }).GetValue() as ZNetPeer;
             }
             UnityEngine.Debug.LogError("ZRoutedRpc instance is not available, cannot look up peer");
             return null;
@@ -71,9 +66,9 @@ namespace Syvarix
         {
             internal static void ValidateClientToken(ZRpc rpc, ZPackage pkg)
             {
-                string EndMessage = pkg.ReadString();
-                ZLog.Log("Message received: " + EndMessage);
-                if (EndMessage != "Verification Success")
+                string token = pkg.ReadString();
+                ZLog.Log("Message received: " + token);
+                if (token != "Verification Success")
                 {
                     ZLog.LogWarning("Client failed verification. Trying to disonnect");
                     rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
@@ -84,9 +79,9 @@ namespace Syvarix
 
             internal static void ReceiveServerToken(ZPackage pkg)
             {
-                string EndMessage = pkg.ReadString();
-                ZLog.Log("Message received: " + EndMessage);
-                if (EndMessage != "Server Verification Success")
+                string token = pkg.ReadString();
+                ZLog.Log("Message received: " + token);
+                if (token != "Server Verification Success")
                 {
                     ZLog.LogWarning("Server was not able to verify us for unknown reasons (WOW WHAT THE FUCK?)");
                     return;
@@ -153,7 +148,7 @@ namespace Syvarix
                 }
             }
 
-            internal class ConfigSync2
+            internal class ConfigSync
             {
                 internal static async Task SendConfigAsync(ZRpc rpc, ZPackage pkg)
                 {
@@ -176,9 +171,9 @@ namespace Syvarix
                     }
                 }
 
-                internal static void ApplyReceivedConfig(ZPackage nPackage)
+                internal static void ApplyReceivedConfig(ZPackage pkg)
                 {
-                    var bytes = nPackage.ReadByteArray();
+                    var bytes = pkg.ReadByteArray();
                     if (bytes == null)
                     {
                         return;
@@ -193,19 +188,19 @@ namespace Syvarix
                     }
 
                     Verifymatch.ResendInterval = Convert.ToSingle(deserializedDictionary["Initial"]);
-                    Verifymatch.FilePattern = Convert.ToString(deserializedDictionary["PathName"]);
-                    Verifymatch.PathBreakpoint = Convert.ToString(deserializedDictionary["RepoLink"]);
+                    Verifymatch.FilePattern = deserializedDictionary["PathName"];
+                    Verifymatch.PathBreakpoint = deserializedDictionary["RepoLink"];
                 }
 
                 internal static async Task<ZPackage> BuildConfigPackageAsync(int messageType)
                 {
-                    var CurrentHash = await Task.Run(() =>
+                    var hashBytes = await Task.Run(() =>
                     {
                         return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(Path.Combine(BepInEx.Paths.GameRootPath, Verifymatch.FilePattern.TrimStart('/', '\\'))));
                     });
                     ZPackage package = new ZPackage();
                     package.Write(messageType);
-                    package.Write(CurrentHash);
+                    package.Write(hashBytes);
                     return package;
                 }
 

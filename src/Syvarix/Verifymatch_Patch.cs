@@ -33,7 +33,7 @@ namespace Syvarix
             {
                 string SERVERTOCLIENT = Verifymatch.VerificationResultRpc;
 
-                peer.m_rpc.Register<ZPackage>(SERVERTOCLIENT, new Action<ZRpc, ZPackage>(Verifymatch_Method.OnVerifyRpc));
+                peer.m_rpc.Register<ZPackage>(SERVERTOCLIENT, Verifymatch_Method.OnVerifyRpc);
                 if (SERVERTOCLIENT != null)
                 {
                     Verifymatch_startUp.SendAck(SERVERTOCLIENT, peer);
@@ -41,7 +41,7 @@ namespace Syvarix
 
                 string CLIENTTOSERVER = Verifymatch.VerifyRequestRpc;
 
-                peer.m_rpc.Register<ZPackage>(CLIENTTOSERVER, new Action<ZRpc, ZPackage>(Verifymatch_Method.HandleVerifyRequest));
+                peer.m_rpc.Register<ZPackage>(CLIENTTOSERVER, Verifymatch_Method.HandleVerifyRequest);
                 if (CLIENTTOSERVER != null)
                 {
                     Verifymatch_startUp.SendServerSettings(CLIENTTOSERVER, peer, 1);

@@ -17,7 +17,7 @@ public class Verifymatch_startUp
         peer.m_rpc.Invoke(rpc, [zpackage]);
     }
 
-    internal static void SendServerSettings(string rpc, ZNetPeer peer, int tt)
+    internal static void SendServerSettings(string rpc, ZNetPeer peer, int messageType)
     {
         if (ZNet.instance.IsServer())
         {
@@ -34,7 +34,7 @@ public class Verifymatch_startUp
             }
 
             var zpackage = new ZPackage();
-            zpackage.Write(tt);
+            zpackage.Write(messageType);
             zpackage.Write(dataBuffer);
             peer.m_rpc.Invoke(rpc, [zpackage]);
         }
@@ -42,11 +42,11 @@ public class Verifymatch_startUp
 
     internal static void ResendVerification()
     {
-        var item = Verifymatch_Method.GetServerPeerInfo().Item2;
-        if (item != null)
+        var serverPeer = Verifymatch_Method.GetServerPeerInfo().Item2;
+        if (serverPeer != null)
         {
             Verifymatch.IsClientSyncActive = false;
-            if (Verifymatch.VerifyRequestRpc != null) SendFileHashes(Verifymatch.VerifyRequestRpc, item, 1);
+            if (Verifymatch.VerifyRequestRpc != null) SendFileHashes(Verifymatch.VerifyRequestRpc, serverPeer, 1);
         }
     }
 
@@ -55,17 +55,16 @@ public class Verifymatch_startUp
         return ReflectionHelpers.ReflectionAccess.GetFieldValue<bool>(Game.instance, "m_playerProfile");
     }
 
-    internal static async void SendFileHashes(string rpc, ZNetPeer peer, int tt)
+    internal static async void SendFileHashes(string rpc, ZNetPeer peer, int messageType)
     {
-        var content = await Task.Run(() =>
+        var dataBuffer = await Task.Run(() =>
         {
             Debug.Log("Attempting to read file: ");
-            var filePath = Path.Combine(new[] { Paths.GameRootPath, Verifymatch.FilePattern.TrimStart('/', '\\') });
+            var filePath = Path.Combine(Paths.GameRootPath, Verifymatch.FilePattern.TrimStart('/', '\\'));
             return Verifymatch_CUtils.SerializeHashDictionary(Verifymatch_Xh.FileHashCollector.CollectHashesLogged(filePath));
         });
-        byte[] dataBuffer = content; 
         var zpackage = new ZPackage();
-        zpackage.Write(tt);
+        zpackage.Write(messageType);
         zpackage.Write(dataBuffer);
         peer.m_rpc.Invoke(rpc, [zpackage]);
     }
