@@ -14,9 +14,9 @@ using Xunit;
 
 namespace Syvarix.Tests
 {
-    public class PluginJobTests : PluginTest
+    public class VerifymatchTests : PluginTest
     {
-        public PluginJobTests(PluginFixture fixture) : base(fixture)
+        public VerifymatchTests(PluginFixture fixture) : base(fixture)
         {
         }
 
