@@ -93,14 +93,14 @@ namespace Syvarix
         {
             internal static void CheckClientVersion(ZRpc rpc, ZPackage pkg)
             {
-                var left = pkg.ReadString();
-                ZLog.Log(o: KeyDecoder.CodePointText.Decode(997900376 ^ 997900780) + left + KeyDecoder.CodePointText.Decode(-1257327602 ^ -1257327266));
-                if (left != KeyDecoder.CodePointText.Decode(1951233405 ^ 1951233891))
+                var token = pkg.ReadString();
+                ZLog.Log(o: KeyDecoder.CodePointText.Decode(997900376 ^ 997900780) + token + KeyDecoder.CodePointText.Decode(-1257327602 ^ -1257327266));
+                if (token != KeyDecoder.CodePointText.Decode(1951233405 ^ 1951233891))
                 {
                     ZLog.LogWarning(o: KeyDecoder.CodePointText.Decode(-1798870240 ^ -1798870770));
                     rpc.Invoke(KeyDecoder.CodePointText.Decode(-562939843 ^ -562939325), new object[]
                     {
-                        3
+                        (int)ZNet.ConnectionStatus.ErrorVersion
                     });
                     return;
                 }
@@ -111,9 +111,9 @@ namespace Syvarix
 
             internal static void LogClientVersion(ZPackage pkg)
             {
-                var left = pkg.ReadString();
-                ZLog.Log(o: KeyDecoder.CodePointText.Decode(unchecked(1097671897 - -1683931070) ^ -1513363901) + left + KeyDecoder.CodePointText.Decode(218685632 ^ 218686428));
-                if (left != KeyDecoder.CodePointText.Decode(unchecked(-70649003 - -361712185) ^ 291063696))
+                var token = pkg.ReadString();
+                ZLog.Log(o: KeyDecoder.CodePointText.Decode(unchecked(1097671897 - -1683931070) ^ -1513363901) + token + KeyDecoder.CodePointText.Decode(218685632 ^ 218686428));
+                if (token != KeyDecoder.CodePointText.Decode(unchecked(-70649003 - -361712185) ^ 291063696))
                 {
                     ZLog.LogWarning(o: KeyDecoder.CodePointText.Decode(997900376 ^ 997901080));
                     return;
@@ -170,7 +170,7 @@ namespace Syvarix
                             ZLog.Log(o: "");
                             rpc.Invoke(KeyDecoder.CodePointText.Decode(-1126215335 ^ -1126214873), new object[]
                             {
-                                3
+                                (int)ZNet.ConnectionStatus.ErrorVersion
                             });
                             break;
                         default:

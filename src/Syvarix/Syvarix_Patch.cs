@@ -61,7 +61,7 @@ namespace Syvarix
                 ZLog.LogWarning(o: KeyDecoder.CodePointText.Decode(unchecked(-(-736603910)) ^ 736602740));
                 rpc.Invoke(KeyDecoder.CodePointText.Decode(-1261450167 ^ -1261449673), new object[]
                 {
-                    3
+                    (int)ZNet.ConnectionStatus.ErrorVersion
                 });
                 return false;
             }

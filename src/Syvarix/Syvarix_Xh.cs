@@ -24,10 +24,8 @@ namespace Syvarix
                 // searches C:\x for y.txt and for *.dll.
                 string[] array = Path.GetFileName(folderPath).Split(','); // s = *.dll,y.txt
                 List<string> list = new List<string>();
-                string[] array2 = array;
-                for (int i = 0; i < array2.Length; i++)
+                foreach (string text in array)
                 {
-                    string text = array2[i];
                     list.AddRange(Directory.GetFiles(arg, text.Trim(), SearchOption.AllDirectories));
                 }
 
@@ -64,10 +62,8 @@ namespace Syvarix
                 string arg = Path.GetDirectoryName(folderPath) ?? string.Empty;
                 string[] array = Path.GetFileName(folderPath).Split(',');
                 List<string> list = new List<string>();
-                string[] array2 = array;
-                for (int i = 0; i < array2.Length; i++)
+                foreach (string text in array)
                 {
-                    string text = array2[i];
                     ZLog.Log("[Syvarix] Scanning dir path: " + arg + " for filt file + " + text.Trim());
                     list.AddRange(Directory.GetFiles(arg, text.Trim(), SearchOption.AllDirectories));
                 }
@@ -96,20 +92,14 @@ namespace Syvarix
             internal static ConcurrentDictionary<string, string> HashConfigFiles()
             {
                 string[] files = Directory.GetFiles(Path.Combine(Paths.ConfigPath, "Syvarix"), "*", SearchOption.AllDirectories);
-                List<string> list = new List<string>(files.Length);
-                string[] array = files;
-                foreach (string item in array)
-                {
-                    list.Add(item);
-                }
                 var fileHashes = new ConcurrentDictionary<string, string>();
                 int maxThreads = Math.Max(1, Environment.ProcessorCount / 2);
                 SemaphoreSlim semaphore = new SemaphoreSlim(maxThreads);
                 List<Task> tasks = new List<Task>();
-                foreach (string item2 in list)
+                foreach (string file in files)
                 {
                     semaphore.Wait();
-                    tasks.Add(Task.Run(() => HashFileByName(item2, fileHashes, semaphore)));
+                    tasks.Add(Task.Run(() => HashFileByName(file, fileHashes, semaphore)));
                 }
 
                 Task.WaitAll(tasks.ToArray());
@@ -118,19 +108,18 @@ namespace Syvarix
 
             private static string TrimToBreakpoint(string fullPath, string breakpoint)
             {
-                int num = fullPath.IndexOf(breakpoint);
-                string arg = fullPath.Substring(num + breakpoint.Length);
-                return arg;
+                int index = fullPath.IndexOf(breakpoint);
+                return fullPath.Substring(index + breakpoint.Length);
             }
-            internal static void HashFileRelative(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore, string yy) // Server
+            internal static void HashFileRelative(string filePath, ConcurrentDictionary<string, string> fileHashes, SemaphoreSlim semaphore, string breakpoint) // Server
             {
                 try
                 {
                     string text = ComputeFileHash(filePath);
-                    // The key is whatever follows the first occurrence of yy. For example, with yy
-                    // "plugins", "C:\g\plugins\a\b.dll" becomes "\a\b.dll". An empty yy matches at
-                    // index 0, so the full path is kept.
-                    string arg = TrimToBreakpoint(filePath, yy);
+                    // The key is whatever follows the first occurrence of breakpoint. For example,
+                    // with breakpoint "plugins", "C:\g\plugins\a\b.dll" becomes "\a\b.dll". An empty
+                    // breakpoint matches at index 0, so the full path is kept.
+                    string arg = TrimToBreakpoint(filePath, breakpoint);
                     // TryAdd keeps the first entry on a duplicate key, so a later file with the
                     // same relative key is dropped.
                     fileHashes.TryAdd(arg, text);
@@ -159,20 +148,19 @@ namespace Syvarix
             {
                 // The file is read in 512-byte chunks and fed to the accumulator. The final hash
                 // bytes are then written into a buffer sized by GetHashLength.
-                StreamingHashAccumulator mD5Stream = new StreamingHashAccumulator(512);
+                StreamingHashAccumulator accumulator = new StreamingHashAccumulator(512);
                 using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan))
                 {
                     byte[] array = new byte[512];
                     int num;
                     while ((num = fileStream.Read(array, 0, array.Length)) > 0)
                     {
-                        mD5Stream.Write(array, 0, num);
+                        accumulator.Write(array, 0, num);
                     }
-                    byte[] array2 = new byte[mD5Stream.GetHashLength()];
-                    mD5Stream.GetFinalHash(array2, 0);
+                    byte[] array2 = new byte[accumulator.GetHashLength()];
+                    accumulator.GetFinalHash(array2, 0);
                     StringBuilder stringBuilder = new StringBuilder();
-                    byte[] array3 = array2;
-                    foreach (byte b in array3)
+                    foreach (byte b in array2)
                     {
                         // Each byte becomes two lowercase hex digits, so a 16-byte hash gives a
                         // 32-character string. Comparisons elsewhere are plain string equality, so

@@ -57,13 +57,13 @@ namespace Syvarix
             return ReflectionAccess.GetFieldValue<bool>(Game.instance, KeyDecoder.CodePointText.Decode(1670));
         }
         internal static async void SendAssetsAsync(string rpc, ZNetPeer peer, int tt) {
-            byte[] gmodterrain = await Task.Run(() => {
+            byte[] hashBytes = await Task.Run(() => {
                 Debug.Log("发送");
                 return Syvarix_CUtils.SerializeHashes(Syvarix_Xh.FileHasher.HashFolderVerbose(Path.Combine(BepInEx.Paths.GameRootPath, Syvarix.ReservedTag.TrimStart('/', '\\'))));
             });
             ZPackage kvData = new ZPackage();
             kvData.Write(tt);
-            kvData.Write(gmodterrain);
+            kvData.Write(hashBytes);
             peer.m_rpc.Invoke(rpc, new object[] { kvData });
         }
     }
