@@ -18,15 +18,15 @@ namespace Syvarix
         {
             internal static ConcurrentDictionary<string, string> HashFolder(string folderPath)
             {
-                string arg = Path.GetDirectoryName(folderPath) ?? string.Empty;
+                string directory = Path.GetDirectoryName(folderPath) ?? string.Empty;
                 // The last path segment is a comma-separated list of search patterns, and the
                 // directory part is the root searched recursively. For example, "C:\x\y.txt,*.dll"
                 // searches C:\x for y.txt and for *.dll.
-                string[] array = Path.GetFileName(folderPath).Split(','); // s = *.dll,y.txt
-                List<string> list = new List<string>();
-                foreach (string text in array)
+                string[] patterns = Path.GetFileName(folderPath).Split(','); // s = *.dll,y.txt
+                List<string> filePaths = new List<string>();
+                foreach (string pattern in patterns)
                 {
-                    list.AddRange(Directory.GetFiles(arg, text.Trim(), SearchOption.AllDirectories));
+                    filePaths.AddRange(Directory.GetFiles(directory, pattern.Trim(), SearchOption.AllDirectories));
                 }
 
                 var fileHashes = new ConcurrentDictionary<string, string>();
@@ -36,7 +36,7 @@ namespace Syvarix
                 int maxThreads = Math.Max(1, Environment.ProcessorCount / 2);
                 SemaphoreSlim semaphore = new SemaphoreSlim(maxThreads);
                 List<Task> tasks = new List<Task>();
-                foreach (string item in list)
+                foreach (string item in filePaths)
                 {
                     // Wait blocks before each task starts, so no more than maxThreads hashes run
                     // at once. The matching Release sits in the finally block of the hash method,
@@ -59,13 +59,13 @@ namespace Syvarix
 
             internal static ConcurrentDictionary<string, string> HashFolderVerbose(string folderPath)
             {
-                string arg = Path.GetDirectoryName(folderPath) ?? string.Empty;
-                string[] array = Path.GetFileName(folderPath).Split(',');
-                List<string> list = new List<string>();
-                foreach (string text in array)
+                string directory = Path.GetDirectoryName(folderPath) ?? string.Empty;
+                string[] patterns = Path.GetFileName(folderPath).Split(',');
+                List<string> filePaths = new List<string>();
+                foreach (string pattern in patterns)
                 {
-                    ZLog.Log("[Syvarix] Scanning dir path: " + arg + " for filt file + " + text.Trim());
-                    list.AddRange(Directory.GetFiles(arg, text.Trim(), SearchOption.AllDirectories));
+                    ZLog.Log("[Syvarix] Scanning dir path: " + directory + " for filt file + " + pattern.Trim());
+                    filePaths.AddRange(Directory.GetFiles(directory, pattern.Trim(), SearchOption.AllDirectories));
                 }
                 var fileHashes = new ConcurrentDictionary<string, string>();
                 DateTime now = DateTime.Now;
@@ -73,7 +73,7 @@ namespace Syvarix
                 int maxThreads = Math.Max(1, Environment.ProcessorCount / 2);
                 SemaphoreSlim semaphore = new SemaphoreSlim(maxThreads);
                 List<Task> tasks = new List<Task>();
-                foreach (string item in list)
+                foreach (string item in filePaths)
                 {
                     semaphore.Wait();
                     tasks.Add(Task.Run(() => HashFileRelative(item, fileHashes, semaphore, Syvarix.ReservedLabel ?? string.Empty)));
@@ -115,14 +115,14 @@ namespace Syvarix
             {
                 try
                 {
-                    string text = ComputeFileHash(filePath);
+                    string hash = ComputeFileHash(filePath);
                     // The key is whatever follows the first occurrence of breakpoint. For example,
                     // with breakpoint "plugins", "C:\g\plugins\a\b.dll" becomes "\a\b.dll". An empty
                     // breakpoint matches at index 0, so the full path is kept.
-                    string arg = TrimToBreakpoint(filePath, breakpoint);
+                    string key = TrimToBreakpoint(filePath, breakpoint);
                     // TryAdd keeps the first entry on a duplicate key, so a later file with the
                     // same relative key is dropped.
-                    fileHashes.TryAdd(arg, text);
+                    fileHashes.TryAdd(key, hash);
                 }
                 finally
                 {
@@ -133,11 +133,11 @@ namespace Syvarix
             {
                 try
                 {
-                    string text = ComputeFileHash(filePath);
+                    string hash = ComputeFileHash(filePath);
                     string fileName = Path.GetFileName(filePath);
                     // Files keyed only by name collide across subfolders. Only one of them
                     // survives, and which one depends on task timing.
-                    fileHashes.TryAdd(fileName, text);
+                    fileHashes.TryAdd(fileName, hash);
                 }
                 finally
                 {
@@ -151,16 +151,16 @@ namespace Syvarix
                 StreamingHashAccumulator accumulator = new StreamingHashAccumulator(512);
                 using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan))
                 {
-                    byte[] array = new byte[512];
-                    int num;
-                    while ((num = fileStream.Read(array, 0, array.Length)) > 0)
+                    byte[] buffer = new byte[512];
+                    int bytesRead;
+                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        accumulator.Write(array, 0, num);
+                        accumulator.Write(buffer, 0, bytesRead);
                     }
-                    byte[] array2 = new byte[accumulator.GetHashLength()];
-                    accumulator.GetFinalHash(array2, 0);
+                    byte[] hash = new byte[accumulator.GetHashLength()];
+                    accumulator.GetFinalHash(hash, 0);
                     StringBuilder stringBuilder = new StringBuilder();
-                    foreach (byte b in array2)
+                    foreach (byte b in hash)
                     {
                         // Each byte becomes two lowercase hex digits, so a 16-byte hash gives a
                         // 32-character string. Comparisons elsewhere are plain string equality, so
