@@ -22,7 +22,7 @@ namespace Syvarix
                 // The last path segment is a comma-separated list of search patterns, and the
                 // directory part is the root searched recursively. For example, "C:\x\y.txt,*.dll"
                 // searches C:\x for y.txt and for *.dll.
-                string[] patterns = Path.GetFileName(folderPath).Split(','); // s = *.dll,y.txt
+                string[] patterns = Path.GetFileName(folderPath).Split(','); // patterns = *.dll,y.txt
                 List<string> filePaths = new List<string>();
                 foreach (string pattern in patterns)
                 {
